@@ -9,7 +9,7 @@ public class GameManager
     public bool RespawningHero { get; [MethodImpl(MethodImplOptions.NoInlining)] set; }
 
     /// <summary>
-    /// Coroutine that loads a save: the host steps it once a frame until it ends.
+    /// Coroutine that loads a save in a few steps.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator RunContinueGame(bool fromMenu)
