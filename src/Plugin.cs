@@ -2,6 +2,7 @@ using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
 using System;
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -23,6 +24,10 @@ namespace SilkSongSwitcher
         private static Thread listenerThread;
         private static volatile bool keepListening = true;
 
+        // Companion commands wait here for Update, as the engine can only be called from the main
+        // thread.
+        private static readonly ConcurrentQueue<Action> mainThreadActions = new ConcurrentQueue<Action>();
+
         private void Awake()
         {
             // Store the logger
@@ -36,6 +41,11 @@ namespace SilkSongSwitcher
 
         private void Update()
         {
+            while (mainThreadActions.TryDequeue(out Action action))
+            {
+                action();
+            }
+
             // F6 only works during play. gameStarted is set once the continue coroutine finishes
             // and cleared on return to the main menu.
             if (Input.GetKeyDown(KeyCode.F6) && gameStarted)
@@ -83,6 +93,7 @@ namespace SilkSongSwitcher
             Time.timeScale = 0f;
             AudioListener.pause = true;
             EnableControl(false);
+            gamePaused = true;
         }
 
         public static void ResumeGame()
@@ -92,6 +103,7 @@ namespace SilkSongSwitcher
             Screen.fullScreen = true;
             WinAPI.RestoreWindow();
             EnableControl(true);
+            gamePaused = false;
         }
 
         public static void SendMessageToHollowKnight(string message)
@@ -170,16 +182,11 @@ namespace SilkSongSwitcher
                                 // acknowledged.
                                 if (message == "resume_game")
                                 {
-                                    // This runs on the listener thread, not Unity's main thread,
-                                    // yet it sets Time.timeScale, AudioListener and Screen
-                                    // directly.
-                                    ResumeGame();
+                                    mainThreadActions.Enqueue(ResumeGame);
                                 }
-                                // Commands from the network leave gamePaused unchanged, so the
-                                // next F6 press acts on the old flag value.
                                 if (message == "pause_game")
                                 {
-                                    PauseGame();
+                                    mainThreadActions.Enqueue(PauseGame);
                                 }
 
                                 // Acknowledge the message

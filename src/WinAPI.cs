@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 
 namespace SilkSongSwitcher
@@ -25,12 +26,11 @@ namespace SilkSongSwitcher
         }
 
         /// <summary>
-        /// Uses the foreground window as well, so it restores whatever window is focused when the
-        /// resume command arrives.
+        /// Restores this game's own main window, whichever window has focus.
         /// </summary>
         public static void RestoreWindow()
         {
-            IntPtr hwnd = GetForegroundWindow();
+            IntPtr hwnd = Process.GetCurrentProcess().MainWindowHandle;
             ShowWindow(hwnd, SW_RESTORE);
         }
     }

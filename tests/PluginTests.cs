@@ -166,16 +166,18 @@ public class PluginTests
     }
 
     [Fact]
-    public void InventoryIsRefusedOnlyWhilePausedByF6()
+    public void InventoryIsRefusedOnlyWhilePaused()
     {
         ContinueGame();
-        Game.RespawningHero = true;
         Assert.True(HeroController.instance.CanOpenInventory());
 
-        Frame(KeyCode.F6);
+        Game.RespawningHero = true;
         Assert.False(HeroController.instance.CanOpenInventory());
         Frame(KeyCode.F6);
+        AssertPaused(false);
         Assert.True(HeroController.instance.CanOpenInventory());
+        Frame(KeyCode.F6);
+        Assert.False(HeroController.instance.CanOpenInventory());
     }
 
     [Fact]
@@ -183,11 +185,17 @@ public class PluginTests
     {
         ContinueGame();
 
+        // Each command takes effect in the next frame, on the main thread.
         Assert.Equal("ACK", SendToPlugin("pause_game"));
+        AssertPaused(false);
+        Frame();
         AssertPaused(true);
+        Assert.False(HeroController.instance.CanOpenInventory());
         Assert.Equal("ACK", SendToPlugin("hello"));
+        Frame();
         AssertPaused(true);
         Assert.Equal("ACK", SendToPlugin("resume_game"));
+        Frame();
         AssertPaused(false);
     }
 
