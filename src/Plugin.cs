@@ -55,13 +55,11 @@ namespace SilkSongSwitcher
                 {
                     Logger.LogInfo("F6 pressed: Resuming game.");
                     ResumeGame();
-                    gamePaused = false;
                 }
                 else
                 {
                     Logger.LogInfo("F6 pressed: Pausing game.");
                     PauseGame();
-                    gamePaused = true;
                 }
             }
         }

@@ -34,7 +34,6 @@ public class PluginTests
     {
         // Each test starts in the main menu with the game running.
         Game.ReturnToMainMenu(false, null, false, false);
-        Plugin.gamePaused = false;
         Plugin.ResumeGame();
         Log.GetStringBuilder().Clear();
     }
