@@ -31,7 +31,7 @@ namespace SilkSongSwitcher
     /// Executes after coroutine is set up
     /// </summary>
     [HarmonyPatch(typeof(GameManager), nameof(GameManager.RunContinueGame), new[] { typeof(bool) })]
-    public static class GameManager_RunContinueGame_Get_Patch
+    public static class GameManager_RunContinueGame_Patch
     {
         public static void Postfix(ref IEnumerator __result)
         {
